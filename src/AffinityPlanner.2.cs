@@ -11,7 +11,7 @@ namespace CoreAffinity
 	{
 		/// <summary>
 		/// Returns true when the process looks like a game: a keyword in its name or window title,
-		/// or a titled main window on a heavy process. Names in IgnoredProcessNames always give
+		/// or a titled main window on a heavy process. Names in ExcludedProcessNames always give
 		/// false, as does any exception, such as the process having exited or access being denied.
 		/// </summary>
 		private static bool IsExcludedProcess(Process process)
@@ -22,12 +22,12 @@ namespace CoreAffinity
 			{
 				ProcessNameFilter nameFilter = new ProcessNameFilter();
 				nameFilter.Pattern = titleFilter.TargetProcess.ProcessName.ToLowerInvariant();
-				if (IgnoredProcessNames.Contains(nameFilter.Pattern))
+				if (ExcludedProcessNames.Contains(nameFilter.Pattern))
 				{
 					return false;
 				}
-				bool nameMatches = GameKeywords.Any(nameFilter.MatchesName);
-				bool titleMatches = !string.IsNullOrWhiteSpace(titleFilter.TargetProcess.MainWindowTitle) && GameKeywords.Any(titleFilter.MatchesTitle);
+				bool nameMatches = SystemProcessNames.Any(nameFilter.MatchesName);
+				bool titleMatches = !string.IsNullOrWhiteSpace(titleFilter.TargetProcess.MainWindowTitle) && SystemProcessNames.Any(titleFilter.MatchesTitle);
 				bool hasWindow = titleFilter.TargetProcess.MainWindowHandle != IntPtr.Zero && !string.IsNullOrWhiteSpace(titleFilter.TargetProcess.MainWindowTitle);
 				// Heavy means at least 20 threads and a working set of at least 300 << 20 =
 				// 314,572,800 bytes (300 MiB).
@@ -51,7 +51,7 @@ namespace CoreAffinity
 		{
 			using Process process = Process.GetProcessById(processId);
 			ApplySettings(rule);
-			ProcessProfile profile = ResolveWithOptions(process, rule, 0uL, DefaultOptions);
+			ProcessProfile profile = ResolveWithOptions(process, rule, 0uL, DisabledFlags);
 			ApplyPriority(process, rule, profile);
 			ResetState(profile.GetTags());
 			return (profile.NameSummary() == StringTable.Get(218)) ? StringTable.Get(220) : (StringTable.Get(219) + profile.NameSummary());
@@ -59,7 +59,7 @@ namespace CoreAffinity
 
 		private static void ResetAffinity(Process process, int processId)
 		{
-			ReleaseProcess(process, processId, DefaultOptions);
+			ReleaseProcess(process, processId, DisabledFlags);
 		}
 
 		private ProcessProfile ApplyBaseAffinity(Process process, ProcessRule rule, ulong mask)
@@ -101,7 +101,7 @@ namespace CoreAffinity
 				return -1;
 			}
 			int[] cores = new int[2] { core, core + 1 };
-			List<uint> cpuSetIds = (useCpuSets ? MapCoresToIds(CoresToCpuMask(cores)) : new List<uint>());
+			List<uint> cpuSetIds = (useCpuSets ? MapCoresToIds(CoresToMask(cores)) : new List<uint>());
 			List<string> applied = new List<string>();
 			foreach (int threadId in threadIds)
 			{
@@ -265,11 +265,11 @@ namespace CoreAffinity
 					profile.AddName(StringTable.Get(254) + id + StringTable.Get(255) + result.ErrorMessage);
 				}
 			}
-			lock (PinnedThreadsLock)
+			lock (AssignedCoresLock)
 			{
 				// This replaces any earlier record for the process, so restore only covers the
 				// latest distribution.
-				PinnedThreads[process.Id] = moved.ToArray();
+				AssignedCores[process.Id] = moved.ToArray();
 			}
 			profile.AddTagCount(StringTable.Get(256));
 			profile.AddTag(StringTable.Get(257) + moved.Count + StringTable.Get(258) + JoinCoreList(list) + StringTable.Get(259) + primaryPair + StringTable.Get(93) + (primaryPair | 1) + StringTable.Get(260) + renderCore + StringTable.Get(93) + (renderCore | 1) + StringTable.Get(177));
@@ -278,16 +278,16 @@ namespace CoreAffinity
 		private static void RestoreThreadAffinities(Process process, int processId)
 		{
 			int[] array;
-			lock (PinnedThreadsLock)
+			lock (AssignedCoresLock)
 			{
 				// The entry is removed under the lock before any thread is touched. A second
 				// concurrent restore therefore finds nothing and does no duplicate work.
-				if (!PinnedThreads.TryGetValue(processId, out var threadIds))
+				if (!AssignedCores.TryGetValue(processId, out var threadIds))
 				{
 					return;
 				}
 				array = threadIds;
-				PinnedThreads.Remove(processId);
+				AssignedCores.Remove(processId);
 			}
 			int[] array2 = array;
 			foreach (int item in array2)
@@ -328,14 +328,14 @@ namespace CoreAffinity
 			ProcessRule pinnedRule = rule.Clone();
 			pinnedRule.CoreMode = StringTable.Get(261);
 			CacheKey pinnedResult = ResolvePlan(process, pinnedRule, mask);
-			ProcessProfile merged = ProcessProfile.Merge(new ProcessProfile[] { spreadResult.GetProfile(), pinnedResult.GetProfile() });
-			merged.AddTag(StringTable.Get(262) + StringTable.Get(263) + spreadResult.GetProfile().GetCpuIds().Count + StringTable.Get(264) + StringTable.Get(265) + rule.PrimaryCoreId + StringTable.Get(266) + ((rule.RenderCoreId < 0) ? StringTable.Get(119) : (StringTable.Get(120) + (rule.RenderCoreId & -2))) + StringTable.Get(47) + pinnedResult.GetProfile().GetPriorityIndex() + StringTable.Get(267));
-			string text = spreadResult.GetProfile().AliasSummary();
+			ProcessProfile merged = ProcessProfile.Merge(new ProcessProfile[] { spreadResult.Profile, pinnedResult.Profile });
+			merged.AddTag(StringTable.Get(262) + StringTable.Get(263) + spreadResult.Profile.GetCpuIds().Count + StringTable.Get(264) + StringTable.Get(265) + rule.PrimaryCoreId + StringTable.Get(266) + ((rule.RenderCoreId < 0) ? StringTable.Get(119) : (StringTable.Get(120) + (rule.RenderCoreId & -2))) + StringTable.Get(47) + pinnedResult.Profile.GetPriorityIndex() + StringTable.Get(267));
+			string text = spreadResult.Profile.AliasSummary();
 			if (text.Length > 0 && text != StringTable.Get(268))
 			{
 				merged.AddTag(StringTable.Get(269) + text);
 			}
-			return new CacheKey(pinnedResult.GetFlagged(), pinnedResult.GetHandleId(), pinnedResult.GetProcessName(), merged);
+			return new CacheKey(pinnedResult.IsFlagged, pinnedResult.HandleId, pinnedResult.ProcessName, merged);
 		}
 
 		private static void ForgetProcess(int processId)
@@ -418,7 +418,7 @@ namespace CoreAffinity
 				if (result.GetIsValid())
 				{
 					profile.SetIoPriority(profile.GetIoPriority() + 1);
-					profile.SetPriorityIndex(new int?(state.Height));
+					profile.SetPinnedThreadId(state.Height);
 					profile.AddEntry(state.Height, StringTable.Get(276) + snapshot.GetVersion(), array, new SingleItemList<int>(snapshot.GetVersion()));
 					// IsDirty is set only on success, so a failed pin is retried on the next call.
 					state.IsDirty = true;
@@ -473,8 +473,8 @@ namespace CoreAffinity
 				}
 				profile.AddTag(StringTable.Get(295) + JoinCoreList(snapshot.GetCoreIds()) + StringTable.Get(47) + ApplyCoreAffinity(process, snapshot.GetCoreIds(), snapshot.GetCoreMap()));
 				dictionary.TryGetValue(StringTable.Get(284), out var value);
-				profile.SetMemoryPriority(new int?(state.Height));
-				profile.AddCpuId(new int?(value));
+				profile.SetPinnedThreadId(state.Height);
+				profile.SetNamedThreadId(value);
 				MapCoresToMasks(list, snapshot.GetCoreMap());
 				foreach (ProcessThread thread in process.Threads)
 				{
@@ -485,7 +485,7 @@ namespace CoreAffinity
 					{
 						array2 = new int[1] { snapshot.GetVersion() };
 						description = StringTable.Get(276) + snapshot.GetVersion();
-						profile.SetPriorityIndex(new int?(id));
+						profile.SetPinnedThreadId(id);
 					}
 					else if (id == value)
 					{

@@ -47,7 +47,7 @@ namespace CoreAffinity
         {
             // A null variant falls back to defaultOptions, so every later step can rely on a
             // non-null Label.
-            if (variant == null) variant = defaultOptions;
+            if (variant == null) variant = DisabledFlags;
             return EvaluateAffinity(process, driveBits, generation, variant);
         }
 
@@ -75,7 +75,7 @@ namespace CoreAffinity
                 string effective = priority;
                 // When raising to level 3 is not allowed, level 2 is used and reported instead, so
                 // the logged label matches what was applied.
-                if (prio == 3 && !canRaiseIoPriority.Value)
+                if (prio == 3 && !IoPriorityPrivilegeEnabled.Value)
                 {
                     prio = 2;
                     effective = StringTable.Get(183);
@@ -107,18 +107,18 @@ namespace CoreAffinity
             ScanOptions state;
             // The lock covers only the dictionary. State made for a new pid or a changed Label
             // starts empty and is loaded from disk outside the lock.
-            lock (stateLock)
+            lock (ScanOptionsLock)
             {
-                if (!processStates.TryGetValue(process.Id, out state))
+                if (!ScanOptionsById.TryGetValue(process.Id, out state))
                 {
                     state = new ScanOptions { Filter = variant.Label };
-                    processStates[process.Id] = state;
+                    ScanOptionsById[process.Id] = state;
                     refreshPidState = true;
                 }
                 else if (state.Filter != variant.Label)
                 {
                     state = new ScanOptions { Filter = variant.Label };
-                    processStates[process.Id] = state;
+                    ScanOptionsById[process.Id] = state;
                     refreshPidState = true;
                 }
             }

@@ -251,18 +251,30 @@ namespace CoreAffinity
             public int? LastCore { get; set; }
             public double Weight { get; set; }
 
-            public string NameSummary
+            public int GetPriorityIndex() => PriorityIndex;
+            public void SetPriorityIndex(int value) => PriorityIndex = value;
+            public int GetIoPriority() => IoPriority;
+            public void SetIoPriority(int value) => IoPriority = value;
+            public int? GetMinCores() => MinCores;
+            public void SetMinCores(int? value) => MinCores = value;
+            public int? GetMaxCores() => MaxCores;
+
+            /// <summary>
+            /// The pinned (main) thread is the one ApplyPriority prefers; the named (render) thread
+            /// is its foreground anchor.
+            /// </summary>
+            public void SetPinnedThreadId(int threadId) => PreferredCore = threadId;
+            public void SetNamedThreadId(int threadId) => LastCore = threadId;
+
+            public string NameSummary()
             {
-                get
+                // Each pair is written as key, separator, count. An empty map yields a fixed
+                // placeholder.
+                if (nameCounts.Count != 0)
                 {
-                    // Each pair is written as key, separator, count. An empty map yields a fixed
-                    // placeholder.
-                    if (nameCounts.Count != 0)
-                    {
-                        return string.Join(StringTable.Get(686), nameCounts.Select(pair => $"{pair.Key}{StringTable.Get(693)}{pair.Value}"));
-                    }
-                    return StringTable.Get(218);
+                    return string.Join(StringTable.Get(686), nameCounts.Select(pair => $"{pair.Key}{StringTable.Get(693)}{pair.Value}"));
                 }
+                return StringTable.Get(218);
             }
 
             public string TagSummary
@@ -277,16 +289,13 @@ namespace CoreAffinity
                 }
             }
 
-            public string AliasSummary
+            public string AliasSummary()
             {
-                get
+                if (aliases.Count != 0)
                 {
-                    if (aliases.Count != 0)
-                    {
-                        return string.Join(StringTable.Get(362), aliases);
-                    }
-                    return StringTable.Get(268);
+                    return string.Join(StringTable.Get(362), aliases);
                 }
+                return StringTable.Get(268);
             }
 
             public void AddName(string name)
@@ -315,6 +324,10 @@ namespace CoreAffinity
             public IReadOnlyList<ProfileEntry> Entries => entries;
 
             public IReadOnlyList<string> Tags => tags;
+
+            public IReadOnlyList<ProfileEntry> GetEntries() => Entries;
+            public IReadOnlyList<string> GetTags() => Tags;
+            public IReadOnlyList<int> GetCpuIds() => CpuIds;
 
             public void AddEntry(int entryId, string entryName, IReadOnlyList<uint> coreIds, IReadOnlyList<int> excludedCores)
             {
@@ -388,7 +401,10 @@ namespace CoreAffinity
             private readonly List<string> tags = new List<string>();
             private readonly List<int> cpuIds = new List<int>();
 
-            public readonly record struct ProfileEntry(int EntryId, string EntryName, int[] CoreIds, int[] ExcludedCores);
+            public readonly record struct ProfileEntry(int EntryId, string EntryName, int[] CoreIds, int[] ExcludedCores)
+            {
+                public int GetEntryId() => EntryId;
+            }
         }
 
         private sealed class ProcessState

@@ -57,7 +57,7 @@ public sealed partial class AffinityPlanner
     {
         var filter = new PrimaryCoreFilter();
         filter.Source = rule;
-        _ = cpuSetsAvailable.Value;
+        _ = AffinitySupported.Value;
         IReadOnlyList<ThreadStatusFlags> cpuSets = GetProcessCpuSets(process, out string discoveryError);
         if (cpuSets.Count == 0)
         {
@@ -139,7 +139,7 @@ public sealed partial class AffinityPlanner
             // means that step failed, and it is left out of the report.
             string throttleNote = CpuTopologyProvider(handle);
             error = null;
-            state = $"{StringTable.Get(396)}{string.Join(StringTable.Get(93), applied)}{StringTable.Get(397)}{StringTable.Get(398)}{(cpuSetsAvailable.Value ? StringTable.Get(400) : StringTable.Get(399))}" +
+            state = $"{StringTable.Get(396)}{string.Join(StringTable.Get(93), applied)}{StringTable.Get(397)}{StringTable.Get(398)}{(AffinitySupported.Value ? StringTable.Get(400) : StringTable.Get(399))}" +
                     (throttleNote == null ? StringTable.Get(271) : StringTable.Get(47) + throttleNote) +
                     (selectionNote.Length > 0 ? StringTable.Get(47) + selectionNote : StringTable.Get(271));
             return true;

@@ -56,12 +56,12 @@ public sealed partial class AffinityPlanner
 
     private static ulong CoreMaskOf(int core)
     {
-        return MaskFromCores(CoresForIndex(core));
+        return CoresToMask(CoresForIndex(core));
     }
 
     private static ulong AllCoreMask()
     {
-        return MaskFromCores(Enumerable.Range(0, CpuTopology.LogicalProcessorCount()));
+        return CoresToMask(Enumerable.Range(0, CpuTopology.LogicalProcessorCount()));
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ public sealed partial class AffinityPlanner
         {
             profile.AddTagCount(rule.CoreMode == StringTable.Get(62)
                 ? StringTable.Get(162)
-                : GetModeLabel(rule.CoreMode) + StringTable.Get(161));
+                : ProcessRule.FormatCoreMode(rule.CoreMode) + StringTable.Get(161));
             return;
         }
 
@@ -179,7 +179,7 @@ public sealed partial class AffinityPlanner
         // Only the two busiest threads are changed, and only when the profile gave no thread ids.
         foreach (var thread in PickTopThreads(process, 2))
         {
-            ApplyPriorityToThread(thread.X3(), rule.ThreadPriority, rule.ThreadIoPriority, StringTable.Get(165), profile);
+            ApplyPriorityToThread(thread.ThreadId, rule.ThreadPriority, rule.ThreadIoPriority, StringTable.Get(165), profile);
         }
     }
 
@@ -188,10 +188,10 @@ public sealed partial class AffinityPlanner
     /// </summary>
     private static ProcessState GetOrCreateState(int pid)
     {
-        if (!states.TryGetValue(pid, out var state))
+        if (!MonitorActualCpuByProcessId.TryGetValue(pid, out var state))
         {
             state = new ProcessState();
-            states[pid] = state;
+            MonitorActualCpuByProcessId[pid] = state;
         }
 
         return state;
@@ -199,18 +199,18 @@ public sealed partial class AffinityPlanner
 
     public int GetPreferredCore(int pid)
     {
-        lock (stateLock)
+        lock (MonitorActualCpuLock)
         {
             // An untracked pid reads as 0, the same value as no pinned thread.
-            return states.TryGetValue(pid, out var state) ? state.TargetPriority : 0;
+            return MonitorActualCpuByProcessId.TryGetValue(pid, out var state) ? state.TargetPriority : 0;
         }
     }
 
     public int GetCurrentCore(int pid)
     {
-        lock (stateLock)
+        lock (MonitorActualCpuLock)
         {
-            return states.TryGetValue(pid, out var state) ? state.level : 0;
+            return MonitorActualCpuByProcessId.TryGetValue(pid, out var state) ? state.level : 0;
         }
     }
 
@@ -227,13 +227,13 @@ public sealed partial class AffinityPlanner
             return null;
         }
 
-        lock (stateLock)
+        lock (MonitorActualCpuLock)
         {
             using (var process = Process.GetProcessById(pid))
             {
                 var state = GetOrCreateState(pid);
                 var busiest = PickBusiestThread(process);
-                if (busiest is not { } thread || thread.X3() == state.TargetPriority)
+                if (busiest is not { } thread || thread.ThreadId == state.TargetPriority)
                 {
                     return null;
                 }
@@ -243,13 +243,13 @@ public sealed partial class AffinityPlanner
                 // thread has been restored.
                 var previousThreadId = state.TargetPriority;
                 ReleaseCoreLocked(pid);
-                state.TargetPriority = thread.X3();
-                ApplyCoreMask(state, thread.X3(), rule, out _, rule.CoreMode == StringTable.Get(60));
+                state.TargetPriority = thread.ThreadId;
+                ApplyCoreMask(state, thread.ThreadId, rule, out _, rule.CoreMode == StringTable.Get(60));
                 // Counts the moves for this pid. GetCurrentCore returns this count.
                 state.level++;
 
                 var profile = new ProcessProfile();
-                profile.SetMinCores(thread.X3());
+                profile.SetMinCores(thread.ThreadId);
                 ApplyPriority(process, rule, profile);
 
                 // A nonzero previous id means this is a move rather than the first pin, and the
@@ -257,13 +257,13 @@ public sealed partial class AffinityPlanner
                 if (previousThreadId != 0)
                 {
                     return StringTable.Get(166) + previousThreadId +
-                           StringTable.Get(167) + thread.X3() +
-                           StringTable.Get(168) + thread.Y().ToString(StringTable.Get(32)) +
+                           StringTable.Get(167) + thread.ThreadId +
+                           StringTable.Get(168) + thread.Load.ToString(StringTable.Get(32)) +
                            StringTable.Get(169);
                 }
 
-                return StringTable.Get(170) + thread.X3() +
-                       StringTable.Get(168) + thread.Y().ToString(StringTable.Get(32)) +
+                return StringTable.Get(170) + thread.ThreadId +
+                       StringTable.Get(168) + thread.Load.ToString(StringTable.Get(32)) +
                        StringTable.Get(169);
             }
         }
@@ -295,7 +295,7 @@ public sealed partial class AffinityPlanner
                 return false;
             }
 
-            var expectedIds = MapCoresToIds(MaskFromCores(new SingleItemList<int>(rule.PrimaryCoreId)));
+            var expectedIds = MapCoresToIds(CoresToMask(new SingleItemList<int>(rule.PrimaryCoreId)));
             if (expectedIds.Count == 0 || !SameElements(expectedIds, cpuSetIds))
             {
                 return false;
@@ -362,7 +362,7 @@ public sealed partial class AffinityPlanner
 
     public void ReleaseCore(int pid)
     {
-        lock (stateLock)
+        lock (MonitorActualCpuLock)
         {
             ReleaseCoreLocked(pid);
         }
@@ -370,21 +370,21 @@ public sealed partial class AffinityPlanner
 
     public void RemoveState(int pid)
     {
-        lock (stateLock)
+        lock (MonitorActualCpuLock)
         {
             ReleaseCoreLocked(pid);
-            states.Remove(pid);
+            MonitorActualCpuByProcessId.Remove(pid);
         }
     }
 
     /// <summary>
     /// Undoes the changes on the thread whose id is in TargetPriority. It restores the priority and
     /// CPU sets that ApplyCoreMask recorded, or the handle defaults when none were recorded. The
-    /// caller must hold stateLock.
+    /// caller must hold MonitorActualCpuLock.
     /// </summary>
     private void ReleaseCoreLocked(int pid)
     {
-        var state = states.TryGetValue(pid, out var existing) ? existing : null;
+        var state = MonitorActualCpuByProcessId.TryGetValue(pid, out var existing) ? existing : null;
         var threadId = state != null ? state.TargetPriority : 0;
         if (state != null)
         {
@@ -558,7 +558,7 @@ public sealed partial class AffinityPlanner
             var ioLabel = ioPriority;
             // The hint value 3 needs the privilege. Without it the hint drops to 2, and the status
             // text shows the substitute label.
-            if (ioHint == 3u && !privilegeEnabled.Value)
+            if (ioHint == 3u && !IoPriorityPrivilegeEnabled.Value)
             {
                 ioHint = 2u;
                 ioLabel = StringTable.Get(183);
@@ -626,7 +626,7 @@ public sealed partial class AffinityPlanner
     /// </summary>
     private static int ResolvePriorityDefault(out bool downgraded)
     {
-        if (privilegeEnabled.Value)
+        if (IoPriorityPrivilegeEnabled.Value)
         {
             downgraded = false;
             return 15;
@@ -731,7 +731,7 @@ public sealed partial class AffinityPlanner
         {
             appliedMask = GetProcessorAffinity(process);
             error = null;
-            detail = GetModeLabel(rule.CoreMode) + StringTable.Get(202);
+            detail = ProcessRule.FormatCoreMode(rule.CoreMode) + StringTable.Get(202);
             return true;
         }
 

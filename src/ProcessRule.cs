@@ -360,7 +360,7 @@ public sealed class ProcessRule : INotifyPropertyChanged
     /// One mode has a label here but no branch in DisplaySummary, so it uses the default layout.
     /// Unknown modes are shown as stored.
     /// </summary>
-    private static string FormatCoreMode(string value)
+    internal static string FormatCoreMode(string value)
     {
         if (value == StringTable.Get(61))
         {
