@@ -292,7 +292,7 @@ namespace CoreAffinity
 			int[] array2 = array;
 			foreach (int item in array2)
 			{
-				IntPtr threadHandle = OpenThread(2112, false, (uint)item);
+				IntPtr threadHandle = OpenThread(3168, false, (uint)item);
 				// A thread that has exited cannot be opened and is skipped.
 				if (threadHandle == IntPtr.Zero)
 				{

@@ -103,10 +103,10 @@ public sealed partial class AffinityPlanner
             state = StringTable.Get(390) + error;
             return false;
         }
-        // 0x3000 is PROCESS_QUERY_LIMITED_INFORMATION plus PROCESS_SET_LIMITED_INFORMATION.
-        // Setting default CPU sets needs the set right, and reading them back needs the query
-        // right.
-        IntPtr handle = OpenProcess(0x3000u, false, (uint)process.Id);
+        // 0x3200 is PROCESS_QUERY_LIMITED_INFORMATION, PROCESS_SET_LIMITED_INFORMATION and
+        // PROCESS_SET_INFORMATION. Setting default CPU sets needs the limited set right, reading
+        // them back the query right, and turning off power throttling the full set right.
+        IntPtr handle = OpenProcess(0x3200u, false, (uint)process.Id);
         if (handle == IntPtr.Zero)
         {
             error = $"{StringTable.Get(392)}{Marshal.GetLastWin32Error()}";

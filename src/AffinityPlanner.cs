@@ -244,7 +244,14 @@ public sealed partial class AffinityPlanner
                 var previousThreadId = state.TargetPriority;
                 ReleaseCoreLocked(pid);
                 state.TargetPriority = thread.ThreadId;
-                ApplyCoreMask(state, thread.ThreadId, rule, out _, rule.CoreMode == StringTable.Get(60));
+                var pinned = ApplyCoreMask(state, thread.ThreadId, rule, out _, rule.CoreMode == StringTable.Get(60));
+                if (!pinned.GetIsValid())
+                {
+                    // Undone so the thread is not reported as pinned and the next call tries again.
+                    ReleaseCoreLocked(pid);
+                    return pinned.ErrorMessage;
+                }
+
                 // Counts the moves for this pid. GetCurrentCore returns this count.
                 state.level++;
 
