@@ -27,8 +27,8 @@ public sealed partial class AffinityPlanner
     /// <summary>
     /// The busiest-thread pin of ApplyToPid and ApplyProcessPlacement, by process id.
     /// </summary>
-    private static readonly object MonitorActualCpuLock;
-    private static readonly Dictionary<int, ProcessState> MonitorActualCpuByProcessId;
+    private static readonly object PinnedThreadLock;
+    private static readonly Dictionary<int, ProcessState> PinnedThreadStates;
 
     private static readonly HashSet<string> ExcludedProcessNames;
 

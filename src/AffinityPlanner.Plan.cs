@@ -56,16 +56,16 @@ public sealed partial class AffinityPlanner
         }
 
         profile.AddTag(DescribeMask(rule, appliedMask));
-        lock (MonitorActualCpuLock)
+        lock (PinnedThreadLock)
         {
             var state = GetOrCreateState(process.Id);
             if (PickBusiestThread(process) is { } busiest)
             {
                 // Like ApplyToPid, the earlier thread is restored before the new one is pinned.
-                if (busiest.ThreadId != state.TargetPriority)
+                if (busiest.ThreadId != state.PinnedThreadId)
                 {
                     ReleaseCoreLocked(process.Id);
-                    state.TargetPriority = busiest.ThreadId;
+                    state.PinnedThreadId = busiest.ThreadId;
                     var pinned = ApplyCoreMask(state, busiest.ThreadId, rule, out _, idealProcessorOnly);
                     if (!pinned.GetIsValid())
                     {

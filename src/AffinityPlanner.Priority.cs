@@ -11,43 +11,43 @@ namespace CoreAffinity
     {
         private static void ApplyPriority(
             Process process,
-            ProcessRule profile,
-            ProcessProfile context)
+            ProcessRule rule,
+            ProcessProfile profile)
         {
             // Without a priority profile index nothing is changed and nothing is counted.
-            if (profile.PriorityProfileIndex is not int prioIdx)
+            if (rule.PriorityProfileIndex is not int priorityIndex)
             {
                 return;
             }
             var desired = new Dictionary<int, CoreKind>();
-            // Despite its name, this value is used as a thread id: it keys the thread-id map
-            // below, and its last fallback is the id of the earliest-started thread. Zero means
-            // "not chosen yet". Each later source is tried only while it is still zero.
-            int preferredLogicalCpu =
-                context.PreferredCore ?? (
-                    (profile.CoreMode == StringTable.Get(61) || profile.CoreMode == StringTable.Get(63) || profile.CoreMode == StringTable.Get(60))
-                        ? context.MinCores.GetValueOrDefault() : 0);
+            // The thread id that gets the focused boost. Its last fallback is the id of the
+            // earliest-started thread. Zero means "not chosen yet". Each later source is tried only
+            // while it is still zero.
+            int preferredThreadId =
+                profile.PreferredCore ?? (
+                    (rule.CoreMode == StringTable.Get(61) || rule.CoreMode == StringTable.Get(63) || rule.CoreMode == StringTable.Get(60))
+                        ? profile.MinCores.GetValueOrDefault() : 0);
             // Zero means there is no anchor thread.
-            int foregroundAnchor = context.LastCore ?? 0;
-            if (preferredLogicalCpu == 0 && profile.CoreMode == StringTable.Get(62))
+            int foregroundAnchor = profile.LastCore ?? 0;
+            if (preferredThreadId == 0 && rule.CoreMode == StringTable.Get(62))
             {
                 lock (CoreAutoLogicalCpuLock)
                 {
                     if (CoreAutoStates.TryGetValue(process.Id, out var coreAuto))
                     {
-                        preferredLogicalCpu = coreAuto.Index;
+                        preferredThreadId = coreAuto.Index;
                     }
                 }
             }
-            if (preferredLogicalCpu == 0 && (
-                profile.CoreMode == StringTable.Get(61) ||
-                profile.CoreMode == StringTable.Get(63) ||
-                profile.CoreMode == StringTable.Get(60)))
+            if (preferredThreadId == 0 && (
+                rule.CoreMode == StringTable.Get(61) ||
+                rule.CoreMode == StringTable.Get(63) ||
+                rule.CoreMode == StringTable.Get(60)))
             {
-                lock (MonitorActualCpuLock)
+                lock (PinnedThreadLock)
                 {
-                    if (MonitorActualCpuByProcessId.TryGetValue(process.Id, out var monitorRec))
-                        preferredLogicalCpu = monitorRec.TargetPriority;
+                    if (PinnedThreadStates.TryGetValue(process.Id, out var pinState))
+                        preferredThreadId = pinState.PinnedThreadId;
                 }
             }
             // Refresh so the thread list reflects the process now and not an earlier snapshot.
@@ -61,7 +61,7 @@ namespace CoreAffinity
                 {
                     string threadClass = ReadWideString(thread.Id) ?? StringTable.Get(271);
                     desired[thread.Id] = ClassifyProcessName(threadClass);
-                    if (preferredLogicalCpu == 0)
+                    if (preferredThreadId == 0)
                     {
                         // StartTime throws for threads that have exited or cannot be opened. Such
                         // threads are left out of the earliest-start search but keep the
@@ -80,15 +80,15 @@ namespace CoreAffinity
                     }
                 }
             }
-            if (preferredLogicalCpu == 0)
-                preferredLogicalCpu = earliestThreadId;
-            if (foregroundAnchor != 0 && foregroundAnchor != preferredLogicalCpu)
+            if (preferredThreadId == 0)
+                preferredThreadId = earliestThreadId;
+            if (foregroundAnchor != 0 && foregroundAnchor != preferredThreadId)
                 desired[foregroundAnchor] = CoreKind.Balanced;
             // The chosen thread gets NoneLegacy and the anchor gets Balanced, overriding whatever
             // their class names produced. Either id may be absent from the enumerated threads, and
             // the entry is still added.
-            if (preferredLogicalCpu != 0)
-                desired[preferredLogicalCpu] = CoreKind.NoneLegacy;
+            if (preferredThreadId != 0)
+                desired[preferredThreadId] = CoreKind.NoneLegacy;
             lock (PhysicalPrioritySync)
             {
                 // An exception from StartTime is not caught here and reaches the caller.
@@ -98,16 +98,16 @@ namespace CoreAffinity
                 // recorded start time also matches; otherwise it is replaced. Both dictionaries
                 // are written together under this lock, so the start-ticks lookup finds a key
                 // whenever a state exists.
-                if (!PhysicalPriorityStates.TryGetValue(process.Id, out var pState) || PhysicalPriorityStartTicks[process.Id] != startTicks)
+                if (!PhysicalPriorityStates.TryGetValue(process.Id, out var manager) || PhysicalPriorityStartTicks[process.Id] != startTicks)
                 {
-                    pState = new ThreadPriorityManager();
-                    PhysicalPriorityStates[process.Id] = pState;
+                    manager = new ThreadPriorityManager();
+                    PhysicalPriorityStates[process.Id] = manager;
                     PhysicalPriorityStartTicks[process.Id] = startTicks;
                 }
-                pState.ApplyPriorities(process, PriorityClassCatalog.FromIndex(prioIdx), desired, preferredLogicalCpu);
+                manager.ApplyPriorities(process, PriorityClassCatalog.FromIndex(priorityIndex), desired, preferredThreadId);
             }
             // Counted once per call, keyed by the applied priority class name.
-            context.AddTagCount(StringTable.Get(601) + PriorityClassCatalog.FromIndex(prioIdx).Name);
+            profile.AddTagCount(StringTable.Get(601) + PriorityClassCatalog.FromIndex(priorityIndex).Name);
         }
         private static CoreKind ClassifyProcessName(string threadClassName)
         {
@@ -173,8 +173,8 @@ namespace CoreAffinity
             IoPriorityPrivilegeEnabled = new Lazy<bool>(TryEnableIoPriorityPrivilege, LazyThreadSafetyMode.ExecutionAndPublication);
             // Same keywords as the BalancedLegacy group in ClassifyProcessName.
             NormalThreadKeywords = new[] { StringTable.Get(614), StringTable.Get(615), StringTable.Get(616), StringTable.Get(617), StringTable.Get(618), StringTable.Get(619) };
-            MonitorActualCpuLock = new object();
-            MonitorActualCpuByProcessId = new Dictionary<int, ProcessState>();
+            PinnedThreadLock = new object();
+            PinnedThreadStates = new Dictionary<int, ProcessState>();
             // Names are matched without regard to case.
             ExcludedProcessNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
@@ -412,11 +412,11 @@ namespace CoreAffinity
             /// <summary>
             /// ApplyPriority reads this as the fallback preferred thread id.
             /// </summary>
-            public int TargetPriority;
-            public int? preferredCoreOverride;
-            public bool isApplied = false;
-            public int level;
-            public uint[] coreIds = Array.Empty<uint>();
+            public int PinnedThreadId;
+            public int? originalPriority;
+            public bool hasSavedCpuSets = false;
+            public int moveCount;
+            public uint[] savedCpuSetIds = Array.Empty<uint>();
         }
 
         private readonly partial record struct ValidationResult(bool IsValid, string? ErrorMessage, string Detail)

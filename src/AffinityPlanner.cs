@@ -188,10 +188,10 @@ public sealed partial class AffinityPlanner
     /// </summary>
     private static ProcessState GetOrCreateState(int pid)
     {
-        if (!MonitorActualCpuByProcessId.TryGetValue(pid, out var state))
+        if (!PinnedThreadStates.TryGetValue(pid, out var state))
         {
             state = new ProcessState();
-            MonitorActualCpuByProcessId[pid] = state;
+            PinnedThreadStates[pid] = state;
         }
 
         return state;
@@ -199,18 +199,18 @@ public sealed partial class AffinityPlanner
 
     public int GetPreferredCore(int pid)
     {
-        lock (MonitorActualCpuLock)
+        lock (PinnedThreadLock)
         {
             // An untracked pid reads as 0, the same value as no pinned thread.
-            return MonitorActualCpuByProcessId.TryGetValue(pid, out var state) ? state.TargetPriority : 0;
+            return PinnedThreadStates.TryGetValue(pid, out var state) ? state.PinnedThreadId : 0;
         }
     }
 
     public int GetCurrentCore(int pid)
     {
-        lock (MonitorActualCpuLock)
+        lock (PinnedThreadLock)
         {
-            return MonitorActualCpuByProcessId.TryGetValue(pid, out var state) ? state.level : 0;
+            return PinnedThreadStates.TryGetValue(pid, out var state) ? state.moveCount : 0;
         }
     }
 
@@ -227,23 +227,23 @@ public sealed partial class AffinityPlanner
             return null;
         }
 
-        lock (MonitorActualCpuLock)
+        lock (PinnedThreadLock)
         {
             using (var process = Process.GetProcessById(pid))
             {
                 var state = GetOrCreateState(pid);
                 var busiest = PickBusiestThread(process);
-                if (busiest is not { } thread || thread.ThreadId == state.TargetPriority)
+                if (busiest is not { } thread || thread.ThreadId == state.PinnedThreadId)
                 {
                     return null;
                 }
 
                 // Read the old thread id before releasing. ReleaseCoreLocked restores whatever
-                // thread TargetPriority names, so the new id must be stored only after the old
+                // thread PinnedThreadId names, so the new id must be stored only after the old
                 // thread has been restored.
-                var previousThreadId = state.TargetPriority;
+                var previousThreadId = state.PinnedThreadId;
                 ReleaseCoreLocked(pid);
-                state.TargetPriority = thread.ThreadId;
+                state.PinnedThreadId = thread.ThreadId;
                 var pinned = ApplyCoreMask(state, thread.ThreadId, rule, out _, rule.CoreMode == StringTable.Get(60));
                 if (!pinned.GetIsValid())
                 {
@@ -253,7 +253,7 @@ public sealed partial class AffinityPlanner
                 }
 
                 // Counts the moves for this pid. GetCurrentCore returns this count.
-                state.level++;
+                state.moveCount++;
 
                 var profile = new ProcessProfile();
                 profile.SetMinCores(thread.ThreadId);
@@ -283,7 +283,7 @@ public sealed partial class AffinityPlanner
     private bool TryReadAffinity(int pid, ProcessRule rule, out uint[] cpuSetIds)
     {
         cpuSetIds = Array.Empty<uint>();
-        var threadId = GetOrCreateState(pid).TargetPriority;
+        var threadId = GetOrCreateState(pid).PinnedThreadId;
         if (threadId == 0)
         {
             return false;
@@ -331,7 +331,7 @@ public sealed partial class AffinityPlanner
     private bool TryVerifyAffinity(int pid, ProcessRule rule, out uint[] cpuSetIds)
     {
         cpuSetIds = Array.Empty<uint>();
-        var threadId = GetOrCreateState(pid).TargetPriority;
+        var threadId = GetOrCreateState(pid).PinnedThreadId;
         if (threadId == 0)
         {
             return false;
@@ -369,7 +369,7 @@ public sealed partial class AffinityPlanner
 
     public void ReleaseCore(int pid)
     {
-        lock (MonitorActualCpuLock)
+        lock (PinnedThreadLock)
         {
             ReleaseCoreLocked(pid);
         }
@@ -377,27 +377,27 @@ public sealed partial class AffinityPlanner
 
     public void RemoveState(int pid)
     {
-        lock (MonitorActualCpuLock)
+        lock (PinnedThreadLock)
         {
             ReleaseCoreLocked(pid);
-            MonitorActualCpuByProcessId.Remove(pid);
+            PinnedThreadStates.Remove(pid);
         }
     }
 
     /// <summary>
-    /// Undoes the changes on the thread whose id is in TargetPriority. It restores the priority and
+    /// Undoes the changes on the thread whose id is in PinnedThreadId. It restores the priority and
     /// CPU sets that ApplyCoreMask recorded, or the handle defaults when none were recorded. The
-    /// caller must hold MonitorActualCpuLock.
+    /// caller must hold PinnedThreadLock.
     /// </summary>
     private void ReleaseCoreLocked(int pid)
     {
-        var state = MonitorActualCpuByProcessId.TryGetValue(pid, out var existing) ? existing : null;
-        var threadId = state != null ? state.TargetPriority : 0;
+        var state = PinnedThreadStates.TryGetValue(pid, out var existing) ? existing : null;
+        var threadId = state != null ? state.PinnedThreadId : 0;
         if (state != null)
         {
             // Cleared before any handle work, so a thread that has exited or cannot be opened is
             // never retried.
-            state.TargetPriority = 0;
+            state.PinnedThreadId = 0;
         }
 
         if (threadId == 0)
@@ -415,19 +415,19 @@ public sealed partial class AffinityPlanner
 
         try
         {
-            if (state?.preferredCoreOverride is { } originalPriority)
+            if (state?.originalPriority is { } originalPriority)
             {
                 SetThreadPriority(handle, originalPriority);
             }
 
-            if (state != null && state.isApplied)
+            if (state != null && state.hasSavedCpuSets)
             {
-                var previousIds = state.coreIds;
+                var previousIds = state.savedCpuSetIds;
                 if (previousIds != null && previousIds.Length > 0)
                 {
                     try
                     {
-                        SetThreadSelectedCpuSets(handle, state.coreIds, (uint)state.coreIds.Length);
+                        SetThreadSelectedCpuSets(handle, state.savedCpuSetIds, (uint)state.savedCpuSetIds.Length);
                         // The finally block still runs ResetState on this return and on the one in
                         // the catch. RestoreHandleDefaults is skipped on both paths.
                         return;
@@ -455,9 +455,9 @@ public sealed partial class AffinityPlanner
             return;
         }
 
-        state.preferredCoreOverride = null;
-        state.coreIds = Array.Empty<uint>();
-        state.isApplied = false;
+        state.originalPriority = null;
+        state.savedCpuSetIds = Array.Empty<uint>();
+        state.hasSavedCpuSets = false;
     }
 
     private ValidationResult ApplyCoreMask(ProcessState state, int threadId, ProcessRule rule, out uint[] appliedCpuSetIds, bool idealProcessorOnly = false)
@@ -474,13 +474,13 @@ public sealed partial class AffinityPlanner
             // GetThreadPriority returns int.MaxValue on failure. In that case no priority is
             // recorded and release leaves the priority as it is.
             var originalPriority = GetThreadPriority(handle);
-            state.preferredCoreOverride = !HasPriorityProfile(rule) && originalPriority != int.MaxValue
+            state.originalPriority = !HasPriorityProfile(rule) && originalPriority != int.MaxValue
                 ? (int?)originalPriority
                 : null;
             // Records the thread's previous CPU sets before anything changes. An empty or failed
             // query counts as not applied, so release falls back to defaults.
-            state.isApplied = QueryCpuSetIds(handle, out var previousIds, out _) && previousIds.Length != 0;
-            state.coreIds = state.isApplied ? previousIds : Array.Empty<uint>();
+            state.hasSavedCpuSets = QueryCpuSetIds(handle, out var previousIds, out _) && previousIds.Length != 0;
+            state.savedCpuSetIds = state.hasSavedCpuSets ? previousIds : Array.Empty<uint>();
 
             var prioritySet = true;
             var priorityError = 0;
