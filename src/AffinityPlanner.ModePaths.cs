@@ -359,8 +359,8 @@ namespace CoreAffinity
 				// not repeat it.
 				if (ScanStates.TryGetValue(processId, out var value))
 				{
-					text = value.Tag;
-					value.Tag = null;
+					text = value.Message;
+					value.Message = null;
 				}
 				else
 				{
@@ -394,13 +394,13 @@ namespace CoreAffinity
 			PinProcessThreads(process, state, profile);
 			// Zero means the main thread has not been found yet. The search is retried on each
 			// call until it succeeds.
-			if (state.Height == 0)
+			if (state.MainThreadId == 0)
 			{
-				state.Height = FindEarliestThread(process);
+				state.MainThreadId = FindEarliestThread(process);
 			}
-			if (!state.IsDirty)
+			if (!state.MainThreadPinned)
 			{
-				if (state.Height == 0)
+				if (state.MainThreadId == 0)
 				{
 					profile.AddTagCount(StringTable.Get(272));
 					profile.AddTag(StringTable.Get(273));
@@ -413,41 +413,41 @@ namespace CoreAffinity
 					return profile;
 				}
 				uint[] array = MapCoresToMasks(new SingleItemList<int>(snapshot.GetVersion()), snapshot.GetCoreMap());
-				ValidationResult result = ApplyThreadMasks(state.Height, array);
+				ValidationResult result = ApplyThreadMasks(state.MainThreadId, array);
 				profile.SetPriorityIndex(profile.GetPriorityIndex() + 1);
 				if (result.GetIsValid())
 				{
 					profile.SetIoPriority(profile.GetIoPriority() + 1);
-					profile.SetPinnedThreadId(state.Height);
-					profile.AddEntry(state.Height, StringTable.Get(276) + snapshot.GetVersion(), array, new SingleItemList<int>(snapshot.GetVersion()));
-					// IsDirty is set only on success, so a failed pin is retried on the next call.
-					state.IsDirty = true;
-					profile.AddTag(StringTable.Get(277) + state.Height + StringTable.Get(278) + snapshot.GetVersion() + StringTable.Get(279));
-					state.Tag = AppendMessage(state.Tag, StringTable.Get(277) + state.Height + StringTable.Get(280) + snapshot.GetVersion() + StringTable.Get(281));
+					profile.SetPinnedThreadId(state.MainThreadId);
+					profile.AddEntry(state.MainThreadId, StringTable.Get(276) + snapshot.GetVersion(), array, new SingleItemList<int>(snapshot.GetVersion()));
+					// MainThreadPinned is set only on success, so a failed pin is retried on the next call.
+					state.MainThreadPinned = true;
+					profile.AddTag(StringTable.Get(277) + state.MainThreadId + StringTable.Get(278) + snapshot.GetVersion() + StringTable.Get(279));
+					state.Message = AppendMessage(state.Message, StringTable.Get(277) + state.MainThreadId + StringTable.Get(280) + snapshot.GetVersion() + StringTable.Get(281));
 				}
 				else
 				{
-					profile.AddName(StringTable.Get(282) + state.Height + StringTable.Get(74) + result.ErrorMessage);
+					profile.AddName(StringTable.Get(282) + state.MainThreadId + StringTable.Get(74) + result.ErrorMessage);
 				}
 				return profile;
 			}
-			if (!state.IsActive)
+			if (!state.SplitDone)
 			{
 				ExcludedCoreFilter coreFilter = new ExcludedCoreFilter();
-				// LastSeen is set only once, the first time the process is seen in the foreground.
-				if (!state.LastSeen.HasValue && IsForegroundProcess(process.Id))
+				// ForegroundSeenAt is set only once, the first time the process is seen in the foreground.
+				if (!state.ForegroundSeenAt.HasValue && IsForegroundProcess(process.Id))
 				{
-					state.LastSeen = DateTime.Now;
+					state.ForegroundSeenAt = DateTime.Now;
 					profile.AddTag(StringTable.Get(283));
 				}
 				Dictionary<string, int> dictionary = ThreadNameMap(process);
 				FindThreadForName(dictionary, StringTable.Get(284), process, out var isLoading);
 				// Both conditions are required. The split waits for the process to have been in
 				// the foreground and for the named thread to be present.
-				if (!state.LastSeen.HasValue || !isLoading)
+				if (!state.ForegroundSeenAt.HasValue || !isLoading)
 				{
 					profile.AddTagCount(StringTable.Get(285));
-					profile.AddTag(StringTable.Get(286) + (isLoading ? StringTable.Get(288) : StringTable.Get(287)) + StringTable.Get(47) + (state.LastSeen.HasValue ? StringTable.Get(289) : StringTable.Get(290)) + StringTable.Get(291));
+					profile.AddTag(StringTable.Get(286) + (isLoading ? StringTable.Get(288) : StringTable.Get(287)) + StringTable.Get(47) + (state.ForegroundSeenAt.HasValue ? StringTable.Get(289) : StringTable.Get(290)) + StringTable.Get(291));
 					return profile;
 				}
 				CoreSnapshot snapshot = SelectCores(process, rule, profile, StringTable.Get(274), out var selectError);
@@ -473,7 +473,7 @@ namespace CoreAffinity
 				}
 				profile.AddTag(StringTable.Get(295) + JoinCoreList(snapshot.GetCoreIds()) + StringTable.Get(47) + ApplyCoreAffinity(process, snapshot.GetCoreIds(), snapshot.GetCoreMap()));
 				dictionary.TryGetValue(StringTable.Get(284), out var value);
-				profile.SetPinnedThreadId(state.Height);
+				profile.SetPinnedThreadId(state.MainThreadId);
 				profile.SetNamedThreadId(value);
 				MapCoresToMasks(list, snapshot.GetCoreMap());
 				foreach (ProcessThread thread in process.Threads)
@@ -481,7 +481,7 @@ namespace CoreAffinity
 					int id = thread.Id;
 					int[] array2;
 					string description;
-					if (id == state.Height)
+					if (id == state.MainThreadId)
 					{
 						array2 = new int[1] { snapshot.GetVersion() };
 						description = StringTable.Get(276) + snapshot.GetVersion();
@@ -512,21 +512,21 @@ namespace CoreAffinity
 				}
 				// The stage is marked active even when some threads failed, so the split is not
 				// attempted again.
-				state.IsActive = true;
+				state.SplitDone = true;
 				profile.AddTagCount(StringTable.Get(298));
 				profile.AddTag($"{StringTable.Get(299)}{StringTable.Get(284)}{StringTable.Get(300)}{StringTable.Get(276)}{snapshot.GetVersion()}{StringTable.Get(301)}{renderCore}{StringTable.Get(302)}{JoinCoreList(list)}{StringTable.Get(303)}{StringTable.Get(304)}{profile.GetIoPriority()}{StringTable.Get(6)}{profile.GetPriorityIndex()}");
-				state.Tag = AppendMessage(state.Tag, $"{StringTable.Get(299)}{StringTable.Get(284)}{StringTable.Get(305)}{StringTable.Get(276)}{snapshot.GetVersion()}{StringTable.Get(306)}{renderCore}{StringTable.Get(307)}{JoinCoreList(list)}{StringTable.Get(38)}{StringTable.Get(304)}{profile.GetIoPriority()}{StringTable.Get(6)}{profile.GetPriorityIndex()}");
+				state.Message = AppendMessage(state.Message, $"{StringTable.Get(299)}{StringTable.Get(284)}{StringTable.Get(305)}{StringTable.Get(276)}{snapshot.GetVersion()}{StringTable.Get(306)}{renderCore}{StringTable.Get(307)}{JoinCoreList(list)}{StringTable.Get(38)}{StringTable.Get(304)}{profile.GetIoPriority()}{StringTable.Get(6)}{profile.GetPriorityIndex()}");
 			}
-			if (state.IsActive)
+			if (state.SplitDone)
 			{
 				ApplyPriority(process, rule, profile);
 				// The lock message is added to the report only once, while priority is still
 				// applied on every call.
-				if (!state.IsLocked)
+				if (!state.LockReported)
 				{
-					state.IsLocked = true;
+					state.LockReported = true;
 					profile.AddTag(StringTable.Get(308));
-					state.Tag = AppendMessage(state.Tag, StringTable.Get(309));
+					state.Message = AppendMessage(state.Message, StringTable.Get(309));
 				}
 			}
 			return profile;

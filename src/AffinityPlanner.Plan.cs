@@ -165,15 +165,15 @@ public sealed partial class AffinityPlanner
     /// </summary>
     private static void PinProcessThreads(Process process, ScanState state, ProcessProfile profile)
     {
-        if (state.Height == 0 || GetThreadIds(process).Contains(state.Height))
+        if (state.MainThreadId == 0 || GetThreadIds(process).Contains(state.MainThreadId))
         {
             return;
         }
 
-        state.Height = 0;
-        state.IsDirty = false;
-        state.IsActive = false;
-        state.IsLocked = false;
+        state.MainThreadId = 0;
+        state.MainThreadPinned = false;
+        state.SplitDone = false;
+        state.LockReported = false;
     }
 
     /// <summary>

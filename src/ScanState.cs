@@ -10,30 +10,30 @@ internal sealed class ScanState
     /// <summary>
     /// Message for the next report, handed out once.
     /// </summary>
-    public string? Tag { get; set; }
+    public string? Message { get; set; }
 
     /// <summary>
     /// Id of the main thread, 0 while it is not found.
     /// </summary>
-    public int Height { get; set; }
+    public int MainThreadId { get; set; }
 
     /// <summary>
     /// The main thread is pinned.
     /// </summary>
-    public bool IsDirty { get; set; }
+    public bool MainThreadPinned { get; set; }
 
     /// <summary>
     /// The split is made.
     /// </summary>
-    public bool IsActive { get; set; }
+    public bool SplitDone { get; set; }
 
     /// <summary>
     /// The lock message was reported.
     /// </summary>
-    public bool IsLocked { get; set; }
+    public bool LockReported { get; set; }
 
     /// <summary>
     /// When the process was first seen in the foreground.
     /// </summary>
-    public DateTime? LastSeen { get; set; }
+    public DateTime? ForegroundSeenAt { get; set; }
 }
