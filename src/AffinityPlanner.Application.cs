@@ -137,7 +137,7 @@ public sealed partial class AffinityPlanner
             }
             // Power throttling is turned off only after the CPU sets are confirmed. A null note
             // means that step failed, and it is left out of the report.
-            string throttleNote = CpuTopologyProvider(handle);
+            string throttleNote = DisableProcessThrottling(handle);
             error = null;
             state = $"{StringTable.Get(396)}{string.Join(StringTable.Get(93), applied)}{StringTable.Get(397)}{StringTable.Get(398)}{(AffinitySupported.Value ? StringTable.Get(400) : StringTable.Get(399))}" +
                     (throttleNote == null ? StringTable.Get(271) : StringTable.Get(47) + throttleNote) +
@@ -218,7 +218,7 @@ public sealed partial class AffinityPlanner
             // is still turned off.
             if (QueryCpuSetIds(handle, out uint[] current, out _) && SameElements(ids, current))
             {
-                string currentNote = ReadMemoryPriority(handle);
+                string currentNote = DisableThreadThrottling(handle);
                 return ValidationResult.Success(currentNote == null ? StringTable.Get(412) : StringTable.Get(411) + currentNote);
             }
             ValidationResult result = ApplyCpuSetIds(handle, ids);
@@ -226,7 +226,7 @@ public sealed partial class AffinityPlanner
             {
                 return ValidationResult.Create(result.ErrorMessage + StringTable.Get(413));
             }
-            string throttleNote = ReadMemoryPriority(handle);
+            string throttleNote = DisableThreadThrottling(handle);
             return ValidationResult.Success(throttleNote == null ? result.GetDetail() : result.GetDetail() + StringTable.Get(414) + throttleNote);
         }
         finally
@@ -259,7 +259,7 @@ public sealed partial class AffinityPlanner
         return ValidationResult.Success(StringTable.Get(416));
     }
 
-    private static string CpuTopologyProvider(IntPtr handle)
+    private static string DisableProcessThrottling(IntPtr handle)
     {
         try
         {
@@ -279,7 +279,7 @@ public sealed partial class AffinityPlanner
         }
     }
 
-    private static string ReadMemoryPriority(IntPtr handle)
+    private static string DisableThreadThrottling(IntPtr handle)
     {
         try
         {

@@ -7,7 +7,7 @@ public sealed partial class AffinityPlanner
 {
     private static readonly string PlannerName;
     private static readonly string DisabledModeName;
-    private static readonly string EmptyText;
+    private static readonly string ManagedModeName;
     private static readonly string SetLabel;
     private static readonly string EmptyTextAlt;
     private static readonly string ClearLabel;
@@ -35,7 +35,7 @@ public sealed partial class AffinityPlanner
     /// <summary>
     /// Keywords that mark a game by its process name or window title.
     /// </summary>
-    private static readonly string[] SystemProcessNames;
+    private static readonly string[] GameKeywords;
 
     private static readonly FlagRecord DisabledFlags;
     private static readonly FlagRecord EnabledFlags;

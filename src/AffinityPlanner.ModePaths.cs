@@ -14,7 +14,7 @@ namespace CoreAffinity
 		/// or a titled main window on a heavy process. Names in ExcludedProcessNames always give
 		/// false, as does any exception, such as the process having exited or access being denied.
 		/// </summary>
-		private static bool IsExcludedProcess(Process process)
+		private static bool IsGameProcess(Process process)
 		{
 			WindowTitleFilter titleFilter = new WindowTitleFilter();
 			titleFilter.TargetProcess = process;
@@ -26,8 +26,8 @@ namespace CoreAffinity
 				{
 					return false;
 				}
-				bool nameMatches = SystemProcessNames.Any(nameFilter.MatchesName);
-				bool titleMatches = !string.IsNullOrWhiteSpace(titleFilter.TargetProcess.MainWindowTitle) && SystemProcessNames.Any(titleFilter.MatchesTitle);
+				bool nameMatches = GameKeywords.Any(nameFilter.MatchesName);
+				bool titleMatches = !string.IsNullOrWhiteSpace(titleFilter.TargetProcess.MainWindowTitle) && GameKeywords.Any(titleFilter.MatchesTitle);
 				bool hasWindow = titleFilter.TargetProcess.MainWindowHandle != IntPtr.Zero && !string.IsNullOrWhiteSpace(titleFilter.TargetProcess.MainWindowTitle);
 				// Heavy means at least 20 threads and a working set of at least 300 << 20 =
 				// 314,572,800 bytes (300 MiB).
@@ -412,18 +412,18 @@ namespace CoreAffinity
 					profile.AddName(error ?? StringTable.Get(275));
 					return profile;
 				}
-				uint[] array = MapCoresToMasks(new SingleItemList<int>(snapshot.GetVersion()), snapshot.GetCoreMap());
+				uint[] array = MapCoresToMasks(new SingleItemList<int>(snapshot.GetPrimaryCore()), snapshot.GetCoreMap());
 				ValidationResult result = ApplyThreadMasks(state.MainThreadId, array);
 				profile.SetPriorityIndex(profile.GetPriorityIndex() + 1);
 				if (result.GetIsValid())
 				{
 					profile.SetIoPriority(profile.GetIoPriority() + 1);
 					profile.SetPinnedThreadId(state.MainThreadId);
-					profile.AddEntry(state.MainThreadId, StringTable.Get(276) + snapshot.GetVersion(), array, new SingleItemList<int>(snapshot.GetVersion()));
+					profile.AddEntry(state.MainThreadId, StringTable.Get(276) + snapshot.GetPrimaryCore(), array, new SingleItemList<int>(snapshot.GetPrimaryCore()));
 					// MainThreadPinned is set only on success, so a failed pin is retried on the next call.
 					state.MainThreadPinned = true;
-					profile.AddTag(StringTable.Get(277) + state.MainThreadId + StringTable.Get(278) + snapshot.GetVersion() + StringTable.Get(279));
-					state.Message = AppendMessage(state.Message, StringTable.Get(277) + state.MainThreadId + StringTable.Get(280) + snapshot.GetVersion() + StringTable.Get(281));
+					profile.AddTag(StringTable.Get(277) + state.MainThreadId + StringTable.Get(278) + snapshot.GetPrimaryCore() + StringTable.Get(279));
+					state.Message = AppendMessage(state.Message, StringTable.Get(277) + state.MainThreadId + StringTable.Get(280) + snapshot.GetPrimaryCore() + StringTable.Get(281));
 				}
 				else
 				{
@@ -456,7 +456,7 @@ namespace CoreAffinity
 					profile.AddName(selectError ?? StringTable.Get(292));
 					return profile;
 				}
-				int renderCore = ResolveRenderCore(rule, snapshot.GetCoreIds(), snapshot.GetCoreMap(), snapshot.GetVersion(), profile);
+				int renderCore = ResolveRenderCore(rule, snapshot.GetCoreIds(), snapshot.GetCoreMap(), snapshot.GetPrimaryCore(), profile);
 				if (renderCore < 0)
 				{
 					profile.AddName(StringTable.Get(293));
@@ -464,7 +464,7 @@ namespace CoreAffinity
 				}
 				// XOR with 1 gives the other core of a pair (4 ^ 1 = 5, 5 ^ 1 = 4). This reserves
 				// the whole main pair and the whole render pair.
-				coreFilter.ExcludedCores = new HashSet<int> { snapshot.GetVersion(), snapshot.GetVersion() ^ 1, renderCore, renderCore ^ 1 };
+				coreFilter.ExcludedCores = new HashSet<int> { snapshot.GetPrimaryCore(), snapshot.GetPrimaryCore() ^ 1, renderCore, renderCore ^ 1 };
 				List<int> list = snapshot.GetCoreIds().Where(coreFilter.IsIncluded).ToList();
 				if (list.Count == 0)
 				{
@@ -483,8 +483,8 @@ namespace CoreAffinity
 					string description;
 					if (id == state.MainThreadId)
 					{
-						array2 = new int[1] { snapshot.GetVersion() };
-						description = StringTable.Get(276) + snapshot.GetVersion();
+						array2 = new int[1] { snapshot.GetPrimaryCore() };
+						description = StringTable.Get(276) + snapshot.GetPrimaryCore();
 						profile.SetPinnedThreadId(id);
 					}
 					else if (id == value)
@@ -514,8 +514,8 @@ namespace CoreAffinity
 				// attempted again.
 				state.SplitDone = true;
 				profile.AddTagCount(StringTable.Get(298));
-				profile.AddTag($"{StringTable.Get(299)}{StringTable.Get(284)}{StringTable.Get(300)}{StringTable.Get(276)}{snapshot.GetVersion()}{StringTable.Get(301)}{renderCore}{StringTable.Get(302)}{JoinCoreList(list)}{StringTable.Get(303)}{StringTable.Get(304)}{profile.GetIoPriority()}{StringTable.Get(6)}{profile.GetPriorityIndex()}");
-				state.Message = AppendMessage(state.Message, $"{StringTable.Get(299)}{StringTable.Get(284)}{StringTable.Get(305)}{StringTable.Get(276)}{snapshot.GetVersion()}{StringTable.Get(306)}{renderCore}{StringTable.Get(307)}{JoinCoreList(list)}{StringTable.Get(38)}{StringTable.Get(304)}{profile.GetIoPriority()}{StringTable.Get(6)}{profile.GetPriorityIndex()}");
+				profile.AddTag($"{StringTable.Get(299)}{StringTable.Get(284)}{StringTable.Get(300)}{StringTable.Get(276)}{snapshot.GetPrimaryCore()}{StringTable.Get(301)}{renderCore}{StringTable.Get(302)}{JoinCoreList(list)}{StringTable.Get(303)}{StringTable.Get(304)}{profile.GetIoPriority()}{StringTable.Get(6)}{profile.GetPriorityIndex()}");
+				state.Message = AppendMessage(state.Message, $"{StringTable.Get(299)}{StringTable.Get(284)}{StringTable.Get(305)}{StringTable.Get(276)}{snapshot.GetPrimaryCore()}{StringTable.Get(306)}{renderCore}{StringTable.Get(307)}{JoinCoreList(list)}{StringTable.Get(38)}{StringTable.Get(304)}{profile.GetIoPriority()}{StringTable.Get(6)}{profile.GetPriorityIndex()}");
 			}
 			if (state.SplitDone)
 			{

@@ -23,7 +23,7 @@ public sealed partial class AffinityPlanner
         var profile = mode == StringTable.Get(61) ? ApplyRenderAffinity(process, rule, mask)
             : mode == StringTable.Get(60) ? ApplyBaseAffinity(process, rule, mask)
             : mode == FixedModeName ? ApplyIsolatedAffinity(process, rule, mask)
-            : mode == EmptyText ? ApplyManagedAffinity(process, rule, mask)
+            : mode == ManagedModeName ? ApplyManagedAffinity(process, rule, mask)
             : ApplyProcessPlacement(process, rule, false);
         return new CacheKey(profile.NameSummary() == StringTable.Get(218), mask, process.ProcessName, profile);
     }
@@ -34,7 +34,7 @@ public sealed partial class AffinityPlanner
     /// </summary>
     private static bool IsKnownMode(string mode)
     {
-        return mode == AutoModeName || mode == FixedModeName || mode == SpreadModeName || mode == EmptyText
+        return mode == AutoModeName || mode == FixedModeName || mode == SpreadModeName || mode == ManagedModeName
             || mode == StringTable.Get(61) || mode == StringTable.Get(60);
     }
 

@@ -59,8 +59,8 @@ namespace CoreAffinity
                 // Each ProcessThread is disposed after use, including when StartTime throws.
                 using (thread)
                 {
-                    string threadClass = ReadWideString(thread.Id) ?? StringTable.Get(271);
-                    desired[thread.Id] = ClassifyProcessName(threadClass);
+                    string threadClass = ReadThreadDescription(thread.Id) ?? StringTable.Get(271);
+                    desired[thread.Id] = ClassifyThreadName(threadClass);
                     if (preferredThreadId == 0)
                     {
                         // StartTime throws for threads that have exited or cannot be opened. Such
@@ -109,7 +109,7 @@ namespace CoreAffinity
             // Counted once per call, keyed by the applied priority class name.
             profile.AddTagCount(StringTable.Get(601) + PriorityClassCatalog.FromIndex(priorityIndex).Name);
         }
-        private static CoreKind ClassifyProcessName(string threadClassName)
+        private static CoreKind ClassifyThreadName(string threadClassName)
         {
             string lowered = threadClassName.ToLowerInvariant();
             // Groups are checked in order and the first match wins, so a name containing keywords
@@ -154,7 +154,7 @@ namespace CoreAffinity
         {
             PlannerName = StringTable.Get(171);
             DisabledModeName = StringTable.Get(67);
-            EmptyText = StringTable.Get(261);
+            ManagedModeName = StringTable.Get(261);
             SetLabel = StringTable.Get(432);
             EmptyTextAlt = StringTable.Get(261);
             ClearLabel = StringTable.Get(433);
@@ -171,7 +171,7 @@ namespace CoreAffinity
             // Runs the privilege attempt at most once even when several threads read the value
             // first.
             IoPriorityPrivilegeEnabled = new Lazy<bool>(TryEnableIoPriorityPrivilege, LazyThreadSafetyMode.ExecutionAndPublication);
-            // Same keywords as the BalancedLegacy group in ClassifyProcessName.
+            // Same keywords as the BalancedLegacy group in ClassifyThreadName.
             NormalThreadKeywords = new[] { StringTable.Get(614), StringTable.Get(615), StringTable.Get(616), StringTable.Get(617), StringTable.Get(618), StringTable.Get(619) };
             PinnedThreadLock = new object();
             PinnedThreadStates = new Dictionary<int, ProcessState>();
@@ -185,7 +185,7 @@ namespace CoreAffinity
                 StringTable.Get(643), StringTable.Get(644), StringTable.Get(645), StringTable.Get(646),
                 StringTable.Get(647), StringTable.Get(648), StringTable.Get(649), StringTable.Get(650)
             };
-            SystemProcessNames = new[]
+            GameKeywords = new[]
             {
                 StringTable.Get(651), StringTable.Get(652), StringTable.Get(653), StringTable.Get(654),
                 StringTable.Get(655), StringTable.Get(656), StringTable.Get(657), StringTable.Get(658),

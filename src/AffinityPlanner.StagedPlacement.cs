@@ -207,7 +207,7 @@ namespace CoreAffinity
                 }
                 else
                 {
-                    state.RenderPair = ResolveRenderCore(rule, placement.GetCoreIds(), placement.GetCoreMap(), placement.GetVersion(), profile);
+                    state.RenderPair = ResolveRenderCore(rule, placement.GetCoreIds(), placement.GetCoreMap(), placement.GetPrimaryCore(), profile);
                 }
 
                 // Returning here leaves PairChosen false, so the render pair is chosen again on
@@ -220,7 +220,7 @@ namespace CoreAffinity
 
                 state.PairChosen = true;
                 state.IsUnsaved = true;
-                profile.AddTag($"{StringTable.Get(565)}{(elapsed / 1000.0).ToString(StringTable.Get(510))}{StringTable.Get(566)}{state.PinnedThreadId}{StringTable.Get(567)}{placement.GetVersion()}{StringTable.Get(47)}" +
+                profile.AddTag($"{StringTable.Get(565)}{(elapsed / 1000.0).ToString(StringTable.Get(510))}{StringTable.Get(566)}{state.PinnedThreadId}{StringTable.Get(567)}{placement.GetPrimaryCore()}{StringTable.Get(47)}" +
                                    $"{StringTable.Get(512)}{state.RenderPair}{StringTable.Get(225)}{state.RenderPair}{StringTable.Get(93)}{state.RenderPair ^ 1}{StringTable.Get(513)}");
             }
 
@@ -269,7 +269,7 @@ namespace CoreAffinity
             // collapses duplicates when the two pairs are the same.
             var allowed = new HashSet<int>
             {
-                freshPlacement.GetVersion(), freshPlacement.GetVersion() ^ 1, renderPair, renderPair ^ 1
+                freshPlacement.GetPrimaryCore(), freshPlacement.GetPrimaryCore() ^ 1, renderPair, renderPair ^ 1
             };
             // The pool keeps the placement's order and holds only allowed cores. When IsEnabled,
             // the pool is empty and ordinary threads are left alone.
@@ -305,8 +305,8 @@ namespace CoreAffinity
                 string purpose;
                 if (tid == state.PinnedThreadId)
                 {
-                    apply = new[] { freshPlacement.GetVersion() };
-                    purpose = $"{StringTable.Get(577)}{freshPlacement.GetVersion()}";
+                    apply = new[] { freshPlacement.GetPrimaryCore() };
+                    purpose = $"{StringTable.Get(577)}{freshPlacement.GetPrimaryCore()}";
                     profile.SetPinnedThreadId(tid);
                 }
                 else if (namedThread != 0 && tid == namedThread)
@@ -348,12 +348,12 @@ namespace CoreAffinity
             if (flags.IsEnabled)
             {
                 profile.AddTagCount(StringTable.Get(579));
-                profile.AddTag($"{StringTable.Get(580)}{state.PinnedThreadId}{StringTable.Get(581)}{freshPlacement.GetVersion()}{StringTable.Get(47)}{StringTable.Get(296)}{renderPair}{StringTable.Get(582)}");
+                profile.AddTag($"{StringTable.Get(580)}{state.PinnedThreadId}{StringTable.Get(581)}{freshPlacement.GetPrimaryCore()}{StringTable.Get(47)}{StringTable.Get(296)}{renderPair}{StringTable.Get(582)}");
             }
             else
             {
                 profile.AddTagCount(StringTable.Get(583));
-                profile.AddTag($"{StringTable.Get(584)}{state.PinnedThreadId}{StringTable.Get(581)}{freshPlacement.GetVersion()}{StringTable.Get(47)}{StringTable.Get(296)}{renderPair}" +
+                profile.AddTag($"{StringTable.Get(584)}{state.PinnedThreadId}{StringTable.Get(581)}{freshPlacement.GetPrimaryCore()}{StringTable.Get(47)}{StringTable.Get(296)}{renderPair}" +
                                    $"{StringTable.Get(585)}{pool.Count}{StringTable.Get(586)}");
             }
 
@@ -380,7 +380,7 @@ namespace CoreAffinity
             {
                 profile.SetPinnedThreadId(picked);
                 ApplyProfileAffinity(state, picked, rule);
-                profile.AddTagCount($"{StringTable.Get(588)}{picked}{StringTable.Get(581)}{snapshot.GetVersion()}");
+                profile.AddTagCount($"{StringTable.Get(588)}{picked}{StringTable.Get(581)}{snapshot.GetPrimaryCore()}");
                 return;
             }
 
@@ -403,12 +403,12 @@ namespace CoreAffinity
                 profile.SetPinnedThreadId(picked);
                 profile.SetPriorityIndex(profile.GetPriorityIndex() + 1);
                 profile.SetIoPriority(profile.GetIoPriority() + 1);
-                profile.AddEntry(picked, $"{StringTable.Get(577)}{snapshot.GetVersion()}",
-                    MapCoresToMasks(new SingleItemList<int>(snapshot.GetVersion()), snapshot.GetCoreMap()),
-                    new SingleItemList<int>(snapshot.GetVersion()));
+                profile.AddEntry(picked, $"{StringTable.Get(577)}{snapshot.GetPrimaryCore()}",
+                    MapCoresToMasks(new SingleItemList<int>(snapshot.GetPrimaryCore()), snapshot.GetCoreMap()),
+                    new SingleItemList<int>(snapshot.GetPrimaryCore()));
                 profile.AddTag(oldThreadId != 0
-                    ? $"{StringTable.Get(589)}{oldThreadId}{StringTable.Get(590)}{picked}{StringTable.Get(591)}{snapshot.GetVersion()}{StringTable.Get(177)}"
-                    : $"{StringTable.Get(592)}{picked}{StringTable.Get(581)}{snapshot.GetVersion()}");
+                    ? $"{StringTable.Get(589)}{oldThreadId}{StringTable.Get(590)}{picked}{StringTable.Get(591)}{snapshot.GetPrimaryCore()}{StringTable.Get(177)}"
+                    : $"{StringTable.Get(592)}{picked}{StringTable.Get(581)}{snapshot.GetPrimaryCore()}");
                 return;
             }
 
@@ -494,8 +494,8 @@ namespace CoreAffinity
 
                 var affinity = ApplyMasksToHandle(
                     threadHandle,
-                    new SingleItemList<int>(snapshot.GetVersion()),
-                    snapshot.GetVersion(),
+                    new SingleItemList<int>(snapshot.GetPrimaryCore()),
+                    snapshot.GetPrimaryCore(),
                     out _);
                 if (!affinity.GetIsValid())
                 {

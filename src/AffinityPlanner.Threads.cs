@@ -13,7 +13,7 @@ public sealed partial class AffinityPlanner
     /// <summary>
     /// The thread's description, or null when it has none or cannot be read.
     /// </summary>
-    private static string? ReadWideString(int threadId)
+    private static string? ReadThreadDescription(int threadId)
     {
         // 0x800 is THREAD_QUERY_LIMITED_INFORMATION.
         var handle = OpenThread(0x800, false, (uint)threadId);
@@ -57,7 +57,7 @@ public sealed partial class AffinityPlanner
         var threadIds = new Dictionary<string, int>();
         foreach (var threadId in GetThreadIds(process))
         {
-            if (ReadWideString(threadId) is { } name)
+            if (ReadThreadDescription(threadId) is { } name)
             {
                 threadIds.TryAdd(name, threadId);
             }

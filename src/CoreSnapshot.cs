@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace CoreAffinity;
 
 /// <summary>
-/// The cores a placement may use: the primary core (GetVersion), every usable core in ascending
+/// The cores a placement may use: the primary core, every usable core in ascending
 /// order, and each core's CPU set.
 /// </summary>
 internal sealed class CoreSnapshot
@@ -19,7 +19,7 @@ internal sealed class CoreSnapshot
         this.coreMap = coreMap;
     }
 
-    public int GetVersion() => primaryCore;
+    public int GetPrimaryCore() => primaryCore;
 
     public IReadOnlyList<int> GetCoreIds() => coreIds;
 

@@ -27,7 +27,7 @@ namespace CoreAffinity
 
 		public string Name => focusedLevel.ToString();
 
-		public int A(CoreKind kind, bool focused)
+		public int GetBoost(CoreKind kind, bool focused)
 		{
 			if (kind == CoreKind.None)
 			{

@@ -31,7 +31,7 @@ namespace CoreAffinity
 		private static extern bool GetThreadTimes(IntPtr thread, out long creationTime, out long exitTime, out long kernelTime, out long userTime);
 
 		/// <summary>
-		/// Threads in kinds with a nonzero boost from catalog.A get that boost as priority and a
+		/// Threads in kinds with a nonzero boost from catalog.GetBoost get that boost as priority and a
 		/// derived base priority. Threads boosted earlier but absent now are put back to their
 		/// recorded state.
 		/// </summary>
@@ -44,7 +44,7 @@ namespace CoreAffinity
 				Dictionary<int, ThreadPriorityState> desiredStates = new Dictionary<int, ThreadPriorityState>();
 				foreach (KeyValuePair<int, CoreKind> kindPair in kinds)
 				{
-					int boost = catalog.A(kindPair.Value, kindPair.Key == focusedThreadId);
+					int boost = catalog.GetBoost(kindPair.Value, kindPair.Key == focusedThreadId);
 					if (boost != 0 && latestStates.TryGetValue(kindPair.Key, out ThreadPriorityState latest))
 					{
 						// Records the original only on first boost, or when the id now belongs to

@@ -12,11 +12,11 @@ public class PriorityClassCatalogTests
     {
         var catalog = PriorityClassCatalog.FromIndex(2);
 
-        Assert.Equal(15, catalog.A(CoreKind.NoneLegacy, focused: true));
-        Assert.Equal(0, catalog.A(CoreKind.None, focused: true));
-        Assert.Equal(0, catalog.A(CoreKind.BalancedLegacy, focused: false));
-        Assert.True(catalog.A(CoreKind.NoneLegacy, false) > catalog.A(CoreKind.Balanced, false));
-        Assert.True(catalog.A(CoreKind.Custom, false) > catalog.A(CoreKind.CustomLegacy, false));
+        Assert.Equal(15, catalog.GetBoost(CoreKind.NoneLegacy, focused: true));
+        Assert.Equal(0, catalog.GetBoost(CoreKind.None, focused: true));
+        Assert.Equal(0, catalog.GetBoost(CoreKind.BalancedLegacy, focused: false));
+        Assert.True(catalog.GetBoost(CoreKind.NoneLegacy, false) > catalog.GetBoost(CoreKind.Balanced, false));
+        Assert.True(catalog.GetBoost(CoreKind.Custom, false) > catalog.GetBoost(CoreKind.CustomLegacy, false));
         Assert.Throws<IndexOutOfRangeException>(() => PriorityClassCatalog.FromIndex(3));
     }
 }
