@@ -333,14 +333,14 @@ public sealed partial class AffinityPlanner
     }
 
     /// <summary>
-    /// Removes and returns the threads recorded for the process in AssignedCores that are not in
+    /// Removes and returns the threads recorded for the process in PinnedThreads that are not in
     /// the kept set.
     /// </summary>
     private static List<int> TakeStaleCores(int processId, HashSet<int> kept)
     {
-        lock (AssignedCoresLock)
+        lock (PinnedThreadsLock)
         {
-            if (!AssignedCores.TryGetValue(processId, out var threadIds))
+            if (!PinnedThreads.TryGetValue(processId, out var threadIds))
             {
                 return new List<int>();
             }
@@ -349,11 +349,11 @@ public sealed partial class AffinityPlanner
             var remaining = threadIds.Except(stale).ToArray();
             if (remaining.Length == 0)
             {
-                AssignedCores.Remove(processId);
+                PinnedThreads.Remove(processId);
             }
             else
             {
-                AssignedCores[processId] = remaining;
+                PinnedThreads[processId] = remaining;
             }
 
             return stale;

@@ -27,8 +27,8 @@ public sealed partial class AffinityPlanner
     /// <summary>
     /// The busiest-thread pin of ApplyToPid and ApplyProcessPlacement, by process id.
     /// </summary>
-    private static readonly object PinnedThreadLock;
-    private static readonly Dictionary<int, ProcessState> PinnedThreadStates;
+    private static readonly object BusiestThreadPinLock;
+    private static readonly Dictionary<int, ProcessState> BusiestThreadPins;
 
     private static readonly HashSet<string> ExcludedProcessNames;
 
@@ -43,8 +43,8 @@ public sealed partial class AffinityPlanner
     /// <summary>
     /// Thread ids DistributeThreads moved to the pool, by process id.
     /// </summary>
-    private static readonly Dictionary<int, int[]> AssignedCores;
-    private static readonly object AssignedCoresLock;
+    private static readonly Dictionary<int, int[]> PinnedThreads;
+    private static readonly object PinnedThreadsLock;
 
     private static readonly Dictionary<int, ScanState> ScanStates;
     private static readonly object ScanStatesLock;

@@ -265,11 +265,11 @@ namespace CoreAffinity
 					profile.AddName(StringTable.Get(254) + id + StringTable.Get(255) + result.ErrorMessage);
 				}
 			}
-			lock (AssignedCoresLock)
+			lock (PinnedThreadsLock)
 			{
 				// This replaces any earlier record for the process, so restore only covers the
 				// latest distribution.
-				AssignedCores[process.Id] = moved.ToArray();
+				PinnedThreads[process.Id] = moved.ToArray();
 			}
 			profile.AddTagCount(StringTable.Get(256));
 			profile.AddTag(StringTable.Get(257) + moved.Count + StringTable.Get(258) + JoinCoreList(list) + StringTable.Get(259) + primaryPair + StringTable.Get(93) + (primaryPair | 1) + StringTable.Get(260) + renderCore + StringTable.Get(93) + (renderCore | 1) + StringTable.Get(177));
@@ -278,16 +278,16 @@ namespace CoreAffinity
 		private static void RestoreThreadAffinities(Process process, int processId)
 		{
 			int[] array;
-			lock (AssignedCoresLock)
+			lock (PinnedThreadsLock)
 			{
 				// The entry is removed under the lock before any thread is touched. A second
 				// concurrent restore therefore finds nothing and does no duplicate work.
-				if (!AssignedCores.TryGetValue(processId, out var threadIds))
+				if (!PinnedThreads.TryGetValue(processId, out var threadIds))
 				{
 					return;
 				}
 				array = threadIds;
-				AssignedCores.Remove(processId);
+				PinnedThreads.Remove(processId);
 			}
 			int[] array2 = array;
 			foreach (int item in array2)

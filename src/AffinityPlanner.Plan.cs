@@ -56,7 +56,7 @@ public sealed partial class AffinityPlanner
         }
 
         profile.AddTag(DescribeMask(rule, appliedMask));
-        lock (PinnedThreadLock)
+        lock (BusiestThreadPinLock)
         {
             var state = GetOrCreateState(process.Id);
             if (PickBusiestThread(process) is { } busiest)

@@ -44,9 +44,9 @@ namespace CoreAffinity
                 rule.CoreMode == StringTable.Get(63) ||
                 rule.CoreMode == StringTable.Get(60)))
             {
-                lock (PinnedThreadLock)
+                lock (BusiestThreadPinLock)
                 {
-                    if (PinnedThreadStates.TryGetValue(process.Id, out var pinState))
+                    if (BusiestThreadPins.TryGetValue(process.Id, out var pinState))
                         preferredThreadId = pinState.PinnedThreadId;
                 }
             }
@@ -173,8 +173,8 @@ namespace CoreAffinity
             IoPriorityPrivilegeEnabled = new Lazy<bool>(TryEnableIoPriorityPrivilege, LazyThreadSafetyMode.ExecutionAndPublication);
             // Same keywords as the BalancedLegacy group in ClassifyThreadName.
             NormalThreadKeywords = new[] { StringTable.Get(614), StringTable.Get(615), StringTable.Get(616), StringTable.Get(617), StringTable.Get(618), StringTable.Get(619) };
-            PinnedThreadLock = new object();
-            PinnedThreadStates = new Dictionary<int, ProcessState>();
+            BusiestThreadPinLock = new object();
+            BusiestThreadPins = new Dictionary<int, ProcessState>();
             // Names are matched without regard to case.
             ExcludedProcessNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
@@ -195,8 +195,8 @@ namespace CoreAffinity
             };
             DisabledFlags = new FlagRecord(false, false, StringTable.Get(669));
             EnabledFlags = new FlagRecord(true, true, StringTable.Get(670));
-            AssignedCores = new Dictionary<int, int[]>();
-            AssignedCoresLock = new object();
+            PinnedThreads = new Dictionary<int, int[]>();
+            PinnedThreadsLock = new object();
             ScanStates = new Dictionary<int, ScanState>();
             ScanStatesLock = new object();
             ThreadNameKeywords = new[]

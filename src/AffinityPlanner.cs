@@ -188,10 +188,10 @@ public sealed partial class AffinityPlanner
     /// </summary>
     private static ProcessState GetOrCreateState(int pid)
     {
-        if (!PinnedThreadStates.TryGetValue(pid, out var state))
+        if (!BusiestThreadPins.TryGetValue(pid, out var state))
         {
             state = new ProcessState();
-            PinnedThreadStates[pid] = state;
+            BusiestThreadPins[pid] = state;
         }
 
         return state;
@@ -199,18 +199,18 @@ public sealed partial class AffinityPlanner
 
     public int GetPreferredCore(int pid)
     {
-        lock (PinnedThreadLock)
+        lock (BusiestThreadPinLock)
         {
             // An untracked pid reads as 0, the same value as no pinned thread.
-            return PinnedThreadStates.TryGetValue(pid, out var state) ? state.PinnedThreadId : 0;
+            return BusiestThreadPins.TryGetValue(pid, out var state) ? state.PinnedThreadId : 0;
         }
     }
 
     public int GetCurrentCore(int pid)
     {
-        lock (PinnedThreadLock)
+        lock (BusiestThreadPinLock)
         {
-            return PinnedThreadStates.TryGetValue(pid, out var state) ? state.moveCount : 0;
+            return BusiestThreadPins.TryGetValue(pid, out var state) ? state.moveCount : 0;
         }
     }
 
@@ -227,7 +227,7 @@ public sealed partial class AffinityPlanner
             return null;
         }
 
-        lock (PinnedThreadLock)
+        lock (BusiestThreadPinLock)
         {
             using (var process = Process.GetProcessById(pid))
             {
@@ -369,7 +369,7 @@ public sealed partial class AffinityPlanner
 
     public void ReleaseCore(int pid)
     {
-        lock (PinnedThreadLock)
+        lock (BusiestThreadPinLock)
         {
             ReleaseCoreLocked(pid);
         }
@@ -377,21 +377,21 @@ public sealed partial class AffinityPlanner
 
     public void RemoveState(int pid)
     {
-        lock (PinnedThreadLock)
+        lock (BusiestThreadPinLock)
         {
             ReleaseCoreLocked(pid);
-            PinnedThreadStates.Remove(pid);
+            BusiestThreadPins.Remove(pid);
         }
     }
 
     /// <summary>
     /// Undoes the changes on the thread whose id is in PinnedThreadId. It restores the priority and
     /// CPU sets that ApplyCoreMask recorded, or the handle defaults when none were recorded. The
-    /// caller must hold PinnedThreadLock.
+    /// caller must hold BusiestThreadPinLock.
     /// </summary>
     private void ReleaseCoreLocked(int pid)
     {
-        var state = PinnedThreadStates.TryGetValue(pid, out var existing) ? existing : null;
+        var state = BusiestThreadPins.TryGetValue(pid, out var existing) ? existing : null;
         var threadId = state != null ? state.PinnedThreadId : 0;
         if (state != null)
         {
