@@ -403,29 +403,29 @@ public sealed partial class AffinityPlanner
         else
         {
             ThreadSlotKey[] sameGroup = Enumerable.ToArray(Enumerable.Where(slots, matcher.MatchesGroupKey));
-            byte[] classes = Enumerable.ToArray(Enumerable.Distinct(Enumerable.Select(sameGroup, DelegateCache.Instance.GetSlotIndex)));
+            byte[] classes = Enumerable.ToArray(Enumerable.Distinct(Enumerable.Select(sameGroup, DelegateCache.Instance.GetSlotEfficiencyClass)));
             // Without a topology entry, a group with more than one value at offset 18 marks the
             // highest value as primary. Otherwise the slot-count rule below decides.
             if (classes.Length > 1)
             {
-                isPrimary = matcher.Key.Retries == Enumerable.Max(classes);
+                isPrimary = matcher.Key.EfficiencyClass == Enumerable.Max(classes);
             }
             else
             {
-                int[] counts = Enumerable.ToArray(Enumerable.Distinct(Enumerable.Select<IGrouping<byte, ThreadSlotKey>, int>(Enumerable.GroupBy(sameGroup, DelegateCache.Instance.GetSlotPriority), DelegateCache.Instance.CountSlots)));
+                int[] counts = Enumerable.ToArray(Enumerable.Distinct(Enumerable.Select<IGrouping<byte, ThreadSlotKey>, int>(Enumerable.GroupBy(sameGroup, DelegateCache.Instance.GetSlotCoreIndex), DelegateCache.Instance.CountSlots)));
                 isPrimary = !(Enumerable.Contains(counts, 1) && Enumerable.Any(counts, DelegateCache.Instance.HasMultipleCores)) || Enumerable.Count(sameGroup, matcher.MatchesCoreKey) > 1;
             }
         }
         return new ThreadStatusFlags(
-            matcher.Key.Bits,
-            matcher.Key.Code,
-            matcher.Key.Level,
-            matcher.Key.Priority,
-            matcher.Key.Retries,
-            (matcher.Key.Stage & 1) != 0,
-            (matcher.Key.Stage & 2) != 0,
-            (matcher.Key.Stage & 4) != 0,
-            (matcher.Key.Stage & 8) != 0,
+            matcher.Key.CpuSetId,
+            matcher.Key.Group,
+            matcher.Key.LogicalIndex,
+            matcher.Key.CoreIndex,
+            matcher.Key.EfficiencyClass,
+            (matcher.Key.Flags & 1) != 0,
+            (matcher.Key.Flags & 2) != 0,
+            (matcher.Key.Flags & 4) != 0,
+            (matcher.Key.Flags & 8) != 0,
             isPrimary);
     }
 

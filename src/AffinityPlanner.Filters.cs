@@ -26,9 +26,9 @@ public sealed partial class AffinityPlanner
 
         public bool InCoreRange(int core) => core >= 0 && core < 64;
 
-        public byte GetSlotIndex(ThreadSlotKey slot) => slot.Retries;
+        public byte GetSlotEfficiencyClass(ThreadSlotKey slot) => slot.EfficiencyClass;
 
-        public byte GetSlotPriority(ThreadSlotKey slot) => slot.Priority;
+        public byte GetSlotCoreIndex(ThreadSlotKey slot) => slot.CoreIndex;
 
         /// <summary>
         /// The number of logical processors on one core.
@@ -119,11 +119,11 @@ public sealed partial class AffinityPlanner
         /// <summary>
         /// The topology only describes group 0.
         /// </summary>
-        public bool MatchesGroupIds(BoostSettings core) => Key.Code == 0 && core.GetThreadIds().Contains(Key.Level);
+        public bool MatchesGroupIds(BoostSettings core) => Key.Group == 0 && core.GetThreadIds().Contains(Key.LogicalIndex);
 
-        public bool MatchesGroupKey(ThreadSlotKey slot) => slot.Code == Key.Code;
+        public bool MatchesGroupKey(ThreadSlotKey slot) => slot.Group == Key.Group;
 
-        public bool MatchesCoreKey(ThreadSlotKey slot) => slot.Code == Key.Code && slot.Priority == Key.Priority;
+        public bool MatchesCoreKey(ThreadSlotKey slot) => slot.Group == Key.Group && slot.CoreIndex == Key.CoreIndex;
     }
 
     private sealed class WindowTitleFilter
