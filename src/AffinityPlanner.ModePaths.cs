@@ -289,8 +289,7 @@ namespace CoreAffinity
 				array = threadIds;
 				PinnedThreads.Remove(processId);
 			}
-			int[] array2 = array;
-			foreach (int item in array2)
+			foreach (int item in array)
 			{
 				IntPtr threadHandle = OpenThread(3168, false, (uint)item);
 				// A thread that has exited cannot be opened and is skipped.
